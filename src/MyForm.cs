@@ -124,7 +124,7 @@ namespace SkillTracker
 
         private void about_Click(object sender, EventArgs e)
         {
-            MessageBox.Show(Text + "\n" + "Version " + Application.ProductVersion, lang_text("À propos", "About"));
+            MessageBox.Show(Text + "\nVersion " + Application.ProductVersion, lang_text("À propos", "About"));
         }
 
         private void setOuputFolder_Click(object sender, EventArgs e)
