@@ -399,7 +399,7 @@ namespace SkillTracker
             rijndaelManaged.Mode = CipherMode.CBC;
             ICryptoTransform encryptor = rijndaelManaged.CreateEncryptor();
             MemoryStream memoryStream3 = new MemoryStream(array);
-            FileStream fileStream = new FileStream(sourceFilename, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+            FileStream fileStream = new FileStream(sourceFilename, FileMode.Create, FileAccess.Write, FileShare.None);
             CryptoStream cryptoStream = new CryptoStream((Stream)fileStream, encryptor, CryptoStreamMode.Write);
             memoryStream3.CopyTo((Stream)cryptoStream);
             cryptoStream.Close();

@@ -13,10 +13,13 @@ namespace SkillTracker.Tests
 {
     public class FlightTests
     {
-        // Plays the first frames of stubs/flight.txt through the real form and its worker, until the given message.
-        private static string fly(int frames, int message)
+        // Plays the first frames of stubs/flight.txt through the real form and its worker, until the given message;
+        // an older, longer file may be left first under the report's name.
+        private static string fly(int frames, int message, string older = null)
         {
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            if (older != null)
+                File.WriteAllBytes(Path.Combine(folder, older), new byte[65536]);
             string flight = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/flight.txt");
             File.WriteAllLines(folder + ".txt", File.ReadAllLines(flight).Take(frames));
             Environment.SetEnvironmentVariable("FSUIPC_FLIGHT", folder + ".txt");
@@ -37,7 +40,7 @@ namespace SkillTracker.Tests
         [Fact]
         public void Complete_flight_leaves_an_encrypted_report()
         {
-            string folder = fly(int.MaxValue, 100);
+            string folder = fly(int.MaxValue, 100, "2026-08-01_100000Z.report");
             Json_record report;
             using (Aes aes = Aes.Create())
             {

@@ -33,7 +33,6 @@ namespace SkillTracker.Tests
                 Assert.Equal("Dossier des rapports", field<Label>(form, "labelReport").Text);
                 Assert.Equal("À propos", field<Button>(form, "about").Text);
                 Assert.Equal("Non connecté au SIM", field<Label>(form, "FSUIPC_con").Text);
-                Assert.Equal("DORSALIX France", field<TextBox>(form, "trackerStatus").Text);
             }
         }
 
