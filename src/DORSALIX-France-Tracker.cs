@@ -6,15 +6,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Windows.Forms;
-using System.Security.Permissions;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using System.Security;
-using System.Runtime.ConstrainedExecution;
 using JSON;
 
 namespace JSON
@@ -161,8 +155,7 @@ namespace SkillTracker
         private ToolTip toolTipFolder;
         private IContainer components;
 
-        [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
@@ -186,7 +179,6 @@ namespace SkillTracker
             {
                 this.components.Dispose();
             }
-            GC.KeepAlive(this);
         }
 
         private void InitializeComponent()
@@ -404,7 +396,6 @@ namespace SkillTracker
             memoryStream3.CopyTo((Stream)cryptoStream);
             cryptoStream.Close();
             fileStream.Close();
-            GC.KeepAlive(this);
         }
 
         private void record_event(ref Json_record report, long timestamp, string eventText)
@@ -415,7 +406,6 @@ namespace SkillTracker
             report.@event[Module1.iCntEvent].TS = timestamp;
             report.@event[Module1.iCntEvent].@event = eventText;
             Module1.iCntEvent++;
-            GC.KeepAlive(this);
         }
 
         private string getDateSim(int iDayMonth, int iYear)
@@ -449,7 +439,6 @@ namespace SkillTracker
             else
                 ret = iDayMonth > num + 365 ? (iDayMonth - num - 365).ToString() + " Ukn. " : (iDayMonth - num - 334).ToString() + " Dec. ";
             string Result = ret + iYear.ToString();
-            GC.KeepAlive(this);
             return Result;
         }
 
@@ -468,7 +457,6 @@ namespace SkillTracker
         private void openOutputFolder_Click(object sender, EventArgs e)
         {
             Process.Start("explorer.exe", "\"" + outputFolderSel.Text + "\"");
-            GC.KeepAlive(this);
         }
     }
 }
