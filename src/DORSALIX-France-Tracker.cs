@@ -278,24 +278,22 @@ namespace SkillTracker
             this.toolTipFolder.SetToolTip(this.openOutputFolder, "Ouvrir le dossier");
             this.openOutputFolder.UseVisualStyleBackColor = true;
             this.openOutputFolder.Click += new EventHandler(this.openOutputFolder_Click);
-            Control[] reportControls = new Control[]
-			{
-				this.outputFolderSel,
-				this.openOutputFolder,
-				this.setOuputFolder,
-				this.labelReport
-			};
-            this.panelReport.Controls.AddRange(reportControls);
+            this.panelReport.Controls.AddRange(new Control[]
+            {
+                this.outputFolderSel,
+                this.openOutputFolder,
+                this.setOuputFolder,
+                this.labelReport
+            });
             this.panelReport.Location = new Point(2, 73);
             this.panelReport.Name = "panelReport";
             this.panelReport.Size = new Size(285, 47);
             this.panelReport.TabIndex = 1;
-            Control[] connectControls = new Control[]
-			{
-				this.about,
-				this.FSUIPC_con
-			};
-            this.panelConnect.Controls.AddRange(connectControls);
+            this.panelConnect.Controls.AddRange(new Control[]
+            {
+                this.about,
+                this.FSUIPC_con
+            });
             this.panelConnect.Location = new Point(2, 158);
             this.panelConnect.Name = "panelConnect";
             this.panelConnect.Size = new Size(282, 33);
@@ -311,13 +309,12 @@ namespace SkillTracker
             this.about.Text = "About";
             this.about.UseVisualStyleBackColor = false;
             this.about.Click += new EventHandler(this.about_Click);
-            Control[] langueControls = new Control[]
-			{
-				this.english,
-				this.version,
-				this.francais
-			};
-            this.panelLangue.Controls.AddRange(langueControls);
+            this.panelLangue.Controls.AddRange(new Control[]
+            {
+                this.english,
+                this.version,
+                this.francais
+            });
             this.panelLangue.Location = new Point(2, 123);
             this.panelLangue.Name = "panelLangue";
             this.panelLangue.Size = new Size(282, 33);
@@ -348,14 +345,13 @@ namespace SkillTracker
             this.AutoScaleMode = AutoScaleMode.Font;
             base.BackColor = Color.White;
             base.ClientSize = new Size(284, 193);
-            Control[] formControls = new Control[]
-			{
-				this.panelLangue,
-				this.panelConnect,
-				this.panelReport,
-				this.trackerStatus
-			};
-            base.Controls.AddRange(formControls);
+            base.Controls.AddRange(new Control[]
+            {
+                this.panelLangue,
+                this.panelConnect,
+                this.panelReport,
+                this.trackerStatus
+            });
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.Icon = (Icon)resources.GetObject("$this.Icon");
             this.MaximizeBox = false;
@@ -376,9 +372,8 @@ namespace SkillTracker
             byte[] AesIV = new byte[16];
             MemoryStream memoryStream1 = new MemoryStream();
             MemoryStream memoryStream2 = new MemoryStream(reportBytes);
-            GZipStream gzipStream = new GZipStream((Stream)memoryStream1, CompressionMode.Compress, true);
-            int length = (int)memoryStream2.Length;
-            gzipStream.Write(memoryStream2.ToArray(), 0, length);
+            GZipStream gzipStream = new GZipStream(memoryStream1, CompressionMode.Compress, true);
+            gzipStream.Write(memoryStream2.ToArray(), 0, (int)memoryStream2.Length);
             memoryStream2.Close();
             gzipStream.Close();
             byte[] array = memoryStream1.ToArray();
@@ -392,8 +387,8 @@ namespace SkillTracker
             ICryptoTransform encryptor = rijndaelManaged.CreateEncryptor();
             MemoryStream memoryStream3 = new MemoryStream(array);
             FileStream fileStream = new FileStream(sourceFilename, FileMode.Create, FileAccess.Write, FileShare.None);
-            CryptoStream cryptoStream = new CryptoStream((Stream)fileStream, encryptor, CryptoStreamMode.Write);
-            memoryStream3.CopyTo((Stream)cryptoStream);
+            CryptoStream cryptoStream = new CryptoStream(fileStream, encryptor, CryptoStreamMode.Write);
+            memoryStream3.CopyTo(cryptoStream);
             cryptoStream.Close();
             fileStream.Close();
         }
@@ -438,17 +433,15 @@ namespace SkillTracker
                 ret = (iDayMonth - num - 304).ToString() + " Nov. ";
             else
                 ret = iDayMonth > num + 365 ? (iDayMonth - num - 365).ToString() + " Ukn. " : (iDayMonth - num - 334).ToString() + " Dec. ";
-            string Result = ret + iYear.ToString();
-            return Result;
+            return ret + iYear.ToString();
         }
 
         private void FSUIPCread_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             if (e.ProgressPercentage != 0)
                 Module1.iMsgSel = e.ProgressPercentage;
-            Object _Object;
-            if ((_Object = e.UserState) != null)
-                int.TryParse(_Object.ToString(), out Module1.iConnSel);
+            if (e.UserState != null)
+                int.TryParse(e.UserState.ToString(), out Module1.iConnSel);
             if (Module1.iMsgSel == 10 || Module1.iMsgSel == 100)
                 flash_tray_icon(5, 0);
             language_HMI();
