@@ -366,18 +366,18 @@ namespace SkillTracker
             base.PerformLayout();
         }
         
-        private void AES_Encrypt(string sourceFilename, byte[] reportBytes)
+        private void AES_Encrypt(string reportFilename, byte[] reportBytes)
         {
             byte[] AesKey = new byte[32];
             byte[] AesIV = new byte[16];
-            MemoryStream memoryStream1 = new MemoryStream();
-            MemoryStream memoryStream2 = new MemoryStream(reportBytes);
-            GZipStream gzipStream = new GZipStream(memoryStream1, CompressionMode.Compress, true);
-            gzipStream.Write(memoryStream2.ToArray(), 0, (int)memoryStream2.Length);
-            memoryStream2.Close();
+            MemoryStream gzipBuffer = new MemoryStream();
+            MemoryStream reportStream = new MemoryStream(reportBytes);
+            GZipStream gzipStream = new GZipStream(gzipBuffer, CompressionMode.Compress, true);
+            gzipStream.Write(reportStream.ToArray(), 0, (int)reportStream.Length);
+            reportStream.Close();
             gzipStream.Close();
-            byte[] array = memoryStream1.ToArray();
-            memoryStream1.Close();
+            byte[] compressedReport = gzipBuffer.ToArray();
+            gzipBuffer.Close();
             RijndaelManaged rijndaelManaged = new RijndaelManaged();
             rijndaelManaged.BlockSize = 128;
             rijndaelManaged.KeySize = 256;
@@ -385,10 +385,10 @@ namespace SkillTracker
             rijndaelManaged.IV = AesIV;
             rijndaelManaged.Mode = CipherMode.CBC;
             ICryptoTransform encryptor = rijndaelManaged.CreateEncryptor();
-            MemoryStream memoryStream3 = new MemoryStream(array);
-            FileStream fileStream = new FileStream(sourceFilename, FileMode.Create, FileAccess.Write, FileShare.None);
+            MemoryStream compressedStream = new MemoryStream(compressedReport);
+            FileStream fileStream = new FileStream(reportFilename, FileMode.Create, FileAccess.Write, FileShare.None);
             CryptoStream cryptoStream = new CryptoStream(fileStream, encryptor, CryptoStreamMode.Write);
-            memoryStream3.CopyTo(cryptoStream);
+            compressedStream.CopyTo(cryptoStream);
             cryptoStream.Close();
             fileStream.Close();
         }
