@@ -403,36 +403,36 @@ namespace SkillTracker
             Module1.iCntEvent++;
         }
 
-        private string getDateSim(int iDayMonth, int iYear)
+        private string getDateSim(int iDayOfYear, int iYear)
         {
-            int num = 0;
-            if (iYear % 4 == 0 && iYear - iYear / 100 * 100 != 0 || iYear - iYear / 400 * 400 == 0)
-                num = 1;
+            int leapDay = 0;
+            if (iYear % 4 == 0 && iYear % 100 != 0 || iYear % 400 == 0)
+                leapDay = 1;
             string ret;
-            if (iDayMonth <= 31)
-                ret = iDayMonth.ToString() + " Jan. ";
-            else if (iDayMonth <= num + 59)
-                ret = (iDayMonth - 31).ToString() + " Feb. ";
-            else if (iDayMonth <= num + 90)
-                ret = (iDayMonth - num - 59).ToString() + " Mar. ";
-            else if (iDayMonth <= num + 120)
-                ret = (iDayMonth - num - 90).ToString() + " Apr. ";
-            else if (iDayMonth <= num + 151)
-                ret = (iDayMonth - num - 120).ToString() + " May ";
-            else if (iDayMonth <= num + 181)
-                ret = (iDayMonth - num - 151).ToString() + " Jun. ";
-            else if (iDayMonth <= num + 212)
-                ret = (iDayMonth - num - 181).ToString() + " Jul. ";
-            else if (iDayMonth <= num + 243)
-                ret = (iDayMonth - num - 212).ToString() + " Aug. ";
-            else if (iDayMonth <= num + 273)
-                ret = (iDayMonth - num - 243).ToString() + " Sep. ";
-            else if (iDayMonth <= num + 304)
-                ret = (iDayMonth - num - 273).ToString() + " Oct. ";
-            else if (iDayMonth <= num + 334)
-                ret = (iDayMonth - num - 304).ToString() + " Nov. ";
+            if (iDayOfYear <= 31)
+                ret = iDayOfYear.ToString() + " Jan. ";
+            else if (iDayOfYear <= leapDay + 59)
+                ret = (iDayOfYear - 31).ToString() + " Feb. ";
+            else if (iDayOfYear <= leapDay + 90)
+                ret = (iDayOfYear - leapDay - 59).ToString() + " Mar. ";
+            else if (iDayOfYear <= leapDay + 120)
+                ret = (iDayOfYear - leapDay - 90).ToString() + " Apr. ";
+            else if (iDayOfYear <= leapDay + 151)
+                ret = (iDayOfYear - leapDay - 120).ToString() + " May ";
+            else if (iDayOfYear <= leapDay + 181)
+                ret = (iDayOfYear - leapDay - 151).ToString() + " Jun. ";
+            else if (iDayOfYear <= leapDay + 212)
+                ret = (iDayOfYear - leapDay - 181).ToString() + " Jul. ";
+            else if (iDayOfYear <= leapDay + 243)
+                ret = (iDayOfYear - leapDay - 212).ToString() + " Aug. ";
+            else if (iDayOfYear <= leapDay + 273)
+                ret = (iDayOfYear - leapDay - 243).ToString() + " Sep. ";
+            else if (iDayOfYear <= leapDay + 304)
+                ret = (iDayOfYear - leapDay - 273).ToString() + " Oct. ";
+            else if (iDayOfYear <= leapDay + 334)
+                ret = (iDayOfYear - leapDay - 304).ToString() + " Nov. ";
             else
-                ret = iDayMonth > num + 365 ? (iDayMonth - num - 365).ToString() + " Ukn. " : (iDayMonth - num - 334).ToString() + " Dec. ";
+                ret = iDayOfYear > leapDay + 365 ? (iDayOfYear - leapDay - 365).ToString() + " Ukn. " : (iDayOfYear - leapDay - 334).ToString() + " Dec. ";
             return ret + iYear.ToString();
         }
 
