@@ -64,7 +64,6 @@ namespace SkillTracker
         {
             InitializeComponent();
             outputFolderSel.Text = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            reportOutputFolder.SelectedPath = outputFolderSel.Text;
             version.Text = "V" + Application.ProductVersion;
             language_HMI();
             FSUIPCread.RunWorkerAsync();
